@@ -348,6 +348,7 @@ namespace BelsaNor
                 RecorderOptions options = CreateOptions(hardware);
                 if (IsStopRequested())
                 {
+                    ReleaseRecorder();
                     FinishCancelledStart(session);
                     return;
                 }
