@@ -678,8 +678,8 @@ namespace BelsaNor
         /// Also handles any exception that escapes a queued action in WorkerLoop. A zero-length
         /// output is deleted and a non-empty one is kept and named in the message. If checking the
         /// file throws, the path is appended instead. The GPU hint is added only if the session
-        /// reached Recording with hardware encoding set. The microphone permission hint is added
-        /// whenever microphone capture was requested.
+        /// reached Recording on the hardware encoder, not on its software retry. The microphone
+        /// permission hint is added whenever microphone capture was requested.
         /// </summary>
         private void FinishFailed(string error)
         {
@@ -693,7 +693,7 @@ namespace BelsaNor
                 _elapsed.Stop();
                 outputPath = _outputPath;
                 everRecording = _everRecording;
-                hardware = _settings != null && _settings.UseHardwareEncoding;
+                hardware = _settings != null && _settings.UseHardwareEncoding && !_fallbackAttempted;
                 _state = RecorderState.Idle;
             }
             AppendServiceLog(error);
