@@ -380,8 +380,8 @@ namespace BelsaNor
                 };
                 if (_loopbackSource != null || _microphoneSource != null)
                 {
-                    string sourceId = _loopbackSource == null ? null : ((AudioSourceBase)_loopbackSource).ID;
-                    string microphoneId = _microphoneSource == null ? null : ((AudioSourceBase)_microphoneSource).ID;
+                    string sourceId = _loopbackSource == null ? null : _loopbackSource.ID;
+                    string microphoneId = _microphoneSource == null ? null : _microphoneSource.ID;
                     // This handler runs directly on the library's callback thread, not through the
                     // queue. It only records timestamps: each packet refreshes either the active
                     // or the absent timestamp for each source. For example, a packet listing only
