@@ -60,7 +60,7 @@ namespace BelsaNor
             const double Scale = 2;
             // Twice the pixels at 192 DPI keeps the logical size unchanged: 356 by 180 gives a 712
             // by 360 image.
-            var bitmap = new RenderTargetBitmap((int)width * 2, (int)height * 2, 96 * Scale, 96 * Scale, PixelFormats.Pbgra32);
+            var bitmap = new RenderTargetBitmap((int)(width * Scale), (int)(height * Scale), 96 * Scale, 96 * Scale, PixelFormats.Pbgra32);
             bitmap.Render(root);
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(bitmap));
