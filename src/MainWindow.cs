@@ -81,7 +81,6 @@ namespace BelsaNor {
         /// </summary>
         private RecorderState? displayedTrayState;
         private string displayedTrayStatus;
-        private string notice = "";
         /// <summary>
         /// Remaining timer ticks before the hint line reverts from a flashed notice to the default
         /// hint.
@@ -332,7 +331,7 @@ namespace BelsaNor {
             if (!registered) Flash("일부 단축키를 다른 앱이 사용 중입니다");
             // Session notifications are needed for the lock message handled in WindowProc.
             NativeMethods.WTSRegisterSessionNotification(hwnd, 0);
-            NativeMethods.SetWindowDisplayAffinity(hwnd, 0x11);
+            NativeMethods.SetWindowDisplayAffinity(hwnd, SettingsWindow.ExcludeFromCapture);
         }
 
         /// <summary>
@@ -491,7 +490,7 @@ namespace BelsaNor {
         /// 32 ticks of the 250 ms timer keep a notice on screen for about 8 seconds; a new flash
         /// restarts the count.
         /// </summary>
-        private void Flash(string text) { notice = text; noticeTicks = 32; hintText.Text = notice; }
+        private void Flash(string text) { noticeTicks = 32; hintText.Text = text; }
         /// <summary>
         /// Shows, restores and activates the window from hidden or minimised; after Cleanup it does
         /// nothing.

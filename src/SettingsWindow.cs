@@ -19,10 +19,10 @@ using Forms = System.Windows.Forms;
 namespace BelsaNor {
   public sealed class SettingsWindow : Window {
     /// <summary>
-    /// Passed to SetWindowDisplayAffinity once the window handle exists, as the last step of the
-    /// constructor.
+    /// Passed to SetWindowDisplayAffinity once the window handle exists, here and in MainWindow,
+    /// so neither window shows up in recordings.
     /// </summary>
-    private const uint ExcludeFromCapture = 0x11;
+    internal const uint ExcludeFromCapture = 0x11;
 
     /// <summary>
     /// Starts as the result of `initial.Copy()` and is written only by Save, so callers should read
